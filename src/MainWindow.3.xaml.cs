@@ -111,7 +111,7 @@ public partial class MainWindow : Window
                 // Auto-processing needs three things: the setting must be on, the cached status
                 // must report IsReady (a null status counts as not ready), and the license state
                 // must be entitled.
-                if (_settings.AutoProcessPulledJobs && (_dradeVioStatus?.IsReady ?? false) && _licenseService.GetCurrentState().IsEntitled)
+                if (_settings.AutoProcessPulledJobs && (_dradeVioStatus?.IsReady ?? false) && _licenseService.GetCurrentState().IsActive)
                 {
                     // Clears the polling flag before the long processing run, since the finally
                     // below would only clear it afterwards. Processing guards itself with _isBusy,

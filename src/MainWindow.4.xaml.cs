@@ -114,14 +114,14 @@ public partial class MainWindow : Window
         // A fixed light palette is used whatever the window theme, so the printout is always dark
         // text on a white page.
         var docTheme = new MarkdownFlowDocumentRenderer.ThemePalette(
-            ForegroundBrush: new SolidColorBrush(Color.FromRgb(29, 29, 31)),
-            MutedBrush: new SolidColorBrush(Color.FromRgb(71, 85, 105)),
-            SubtleBrush: new SolidColorBrush(Color.FromRgb(100, 116, 139)),
-            AccentBrush: new SolidColorBrush(Color.FromRgb(0, 90, 181)),
-            CalloutBrush: new SolidColorBrush(Color.FromRgb(232, 242, 252)),
-            BorderBrush: new SolidColorBrush(Color.FromRgb(203, 213, 225)),
-            TableHeaderBrush: new SolidColorBrush(Color.FromRgb(241, 245, 249)),
-            CardBrush: Brushes.White);
+            TextPrimary: new SolidColorBrush(Color.FromRgb(29, 29, 31)),
+            TextSecondary: new SolidColorBrush(Color.FromRgb(71, 85, 105)),
+            TextMuted: new SolidColorBrush(Color.FromRgb(100, 116, 139)),
+            AccentPrimary: new SolidColorBrush(Color.FromRgb(0, 90, 181)),
+            AccentSoft: new SolidColorBrush(Color.FromRgb(232, 242, 252)),
+            BorderSubtle: new SolidColorBrush(Color.FromRgb(203, 213, 225)),
+            BgSubtle: new SolidColorBrush(Color.FromRgb(241, 245, 249)),
+            BgCard: Brushes.White);
 
         var originalText = ReportBodyEditorTextBox.Text ?? _selectedReport.Report.Body;
         // The checkbox decides whether citation markers stay in the printout, matching the
@@ -307,7 +307,7 @@ public partial class MainWindow : Window
                     SelectNav("reports");
                     // Switches to the report segment first, so the search box is focused on the
                     // reports list even if pending jobs were showing.
-                    SelectReportSegment(openPending: false);
+                    SelectReportSegment(showPending: false);
                     ReportSearchTextBox.Focus();
                     ReportSearchTextBox.SelectAll();
                     e.Handled = true;

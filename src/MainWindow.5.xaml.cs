@@ -75,8 +75,8 @@ public partial class MainWindow : Window
     private void RefreshLicenseUi()
     {
         var state = _licenseService.GetCurrentState();
-        LicenseStatusTitleText.Text = state.StatusTitle;
-        LicenseStatusDetailText.Text = state.StatusDetail;
+        LicenseStatusTitleText.Text = state.Title;
+        LicenseStatusDetailText.Text = state.Message;
         // Any tier other than the three listed, including an expired or unknown one, shows the
         // subscription-required text.
         SidebarLicenseText.Text = state.Tier switch
@@ -86,16 +86,16 @@ public partial class MainWindow : Window
             DesktopLicenseTier.Trial => $"Testphase ({state.RemainingDays} T. frei)",
             _ => "Abo erforderlich"
         };
-        SidebarLicenseText.Foreground = state.IsEntitled ? ResBrush("SuccessColor") : ResBrush("DangerColor");
-        LicenseStatusBanner.Background = state.IsEntitled ? ResBrush("SuccessSoft") : ResBrush("BgSubtle");
-        LicenseStatusTitleText.Foreground = state.IsEntitled ? ResBrush("SuccessColor") : ResBrush("DangerColor");
+        SidebarLicenseText.Foreground = state.IsActive ? ResBrush("SuccessColor") : ResBrush("DangerColor");
+        LicenseStatusBanner.Background = state.IsActive ? ResBrush("SuccessSoft") : ResBrush("BgSubtle");
+        LicenseStatusTitleText.Foreground = state.IsActive ? ResBrush("SuccessColor") : ResBrush("DangerColor");
 
         // The processing buttons are touched only once a status exists; both require the service
         // to be ready and the license to be entitled.
         if (_dradeVioStatus is not null)
         {
-            ProcessJobsButton.IsEnabled = _dradeVioStatus.IsReady && state.IsEntitled;
-            ApproveAndExportButton.IsEnabled = _dradeVioStatus.IsReady && state.IsEntitled;
+            ProcessJobsButton.IsEnabled = _dradeVioStatus.IsReady && state.IsActive;
+            ApproveAndExportButton.IsEnabled = _dradeVioStatus.IsReady && state.IsActive;
         }
     }
 

@@ -21,7 +21,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Net.NetworkInformation;
-using PribeTro.Windows.UI;
 using System.Text.Json;
 using System.IO;
 
@@ -203,7 +202,7 @@ public partial class MainWindow : Window
                 selectedReports, templateKey, templateLabel, progress: progress);
 
             RefreshLocalLists();
-            SelectReportSegment(editor: false);
+            SelectReportSegment(showPending: false);
 
             // Select the created item in list
             var createdCard = GeneratedReportsListBox.Items.OfType<ReportCardViewModel>()

@@ -93,7 +93,7 @@ public partial class MainWindow
 
         // Processing and approve-and-export need both a ready engine and an entitled license,
         // while the preflight check needs only the engine.
-        var hasValidLicense = _licenseService.GetCurrentState().IsEntitled;
+        var hasValidLicense = _licenseService.GetCurrentState().IsActive;
         ProcessJobsButton.IsEnabled = status.IsReady && hasValidLicense;
         PreflightJobButton.IsEnabled = status.IsReady;
         ApproveAndExportButton.IsEnabled = status.IsReady && hasValidLicense;

@@ -78,7 +78,7 @@ public partial class MainWindow
         }
         else if (_showingPendingSegment && pendingJobs.Count == 0 && _allReports.Count > 0)
         {
-            SelectReportSegment();
+            SelectReportSegment(showPending: false);
             if (GeneratedReportsListBox.Items.Count > 0 && GeneratedReportsListBox.SelectedIndex < 0)
             {
                 GeneratedReportsListBox.SelectedIndex = 0;

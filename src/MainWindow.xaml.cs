@@ -120,7 +120,7 @@ public partial class MainWindow : Window
                 if (!string.IsNullOrWhiteSpace(deviceName))
                 {
                     await RefreshWatchStatusAsync();
-                    await PullAndOptionallyProcessJobsAsync(silent: true);
+                    await PullAndOptionallyProcessJobsAsync(silentWhenEmpty: true);
                 }
             });
         };
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         {
             if (_syncServer.IsConnected && !_isBusy && !_isPollingJobs)
             {
-                await PullAndOptionallyProcessJobsAsync(silent: true);
+                await PullAndOptionallyProcessJobsAsync(silentWhenEmpty: true);
             }
         };
         _liveSyncPollTimer.Start();
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
         }
 
         // Awaited last, so the window is already laid out and usable while this check runs.
-        await CheckDradeVioAsync(autoStart: _settings.AutoStartDradeVioClinicalService);
+        await CheckDradeVioAsync(allowAutoStart: _settings.AutoStartDradeVioClinicalService);
     }
 
     private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)

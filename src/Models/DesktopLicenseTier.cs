@@ -1,5 +1,6 @@
 /*
- * Desktop license tiers, where Expired is the enum's zero default value.
+ * Desktop license tiers, where Expired is the enum's zero default value and Unknown marks a token
+ * without a report entitlement.
  */
 namespace PribeTro.Windows.Models;
 
@@ -8,5 +9,6 @@ public enum DesktopLicenseTier
     Expired,
     Trial,
     Basis,
-    Pro
+    Pro,
+    Unknown
 }

@@ -77,10 +77,10 @@ public sealed class DesktopReportGenerationService
     {
         if (_licenseService is null) return;
         var state = _licenseService.GetCurrentState();
-        if (!state.IsEntitled)
+        if (!state.IsActive)
         {
             throw new InvalidOperationException(
-                $"Lizenz erforderlich: {state.StatusTitle}. Bitte aktivieren Sie das PribeTro Pro Abo (39,00 € / Monat über Paddle) im Tab 'Lizenz & Einstellungen'.");
+                $"Lizenz erforderlich: {state.Title}. Bitte aktivieren Sie das PribeTro Pro Abo (39,00 € / Monat über Paddle) im Tab 'Lizenz & Einstellungen'.");
         }
     }
 

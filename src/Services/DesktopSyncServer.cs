@@ -341,7 +341,7 @@ public sealed class DesktopSyncServer : IDisposable
 
         // The raw report JSON and a label built from the id are passed on; for id 7 the label is
         // "Smartphone #7".
-        return ReportDecryptor.BuildReportDocument(reportJson, $"Smartphone #{reportId}");
+        return ReportDecryptor.BuildReportDocument(reportJson, $"Smartphone #{reportId}", 0);
     }
 
     public async Task<IReadOnlyList<DesktopGenerationJob>> PullGenerationJobsAsync(CancellationToken ct = default)

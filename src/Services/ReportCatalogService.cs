@@ -71,7 +71,7 @@ public static class ReportCatalogService
             allReports.Count(r => r.Report.IsApproved),
             allReports.Count(r => !r.Report.IsApproved),
             allReports.Count > 0 ? allReports.Max(r => r.Report.CreatedAtUtcMs) : 0,
-            isAll: true));
+            IsAllClientsOption: true));
 
         var grouped = allReports
             .GroupBy(x => ComputeClientKey(x.Report))
@@ -98,7 +98,7 @@ public static class ReportCatalogService
                     sorted.Count(x => x.Report.IsApproved),
                     sorted.Count(x => !x.Report.IsApproved),
                     anchor.CreatedAtUtcMs,
-                    isAll: false);
+                    IsAllClientsOption: false);
             })
             .OrderByDescending(d => d.LatestCreatedAtUtcMs)
             .ThenBy(d => d.ClientName, StringComparer.CurrentCultureIgnoreCase);
