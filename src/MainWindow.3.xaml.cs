@@ -461,9 +461,9 @@ public partial class MainWindow : Window
             SetFooter("Erstelle barrierefreies PDF/UA-1 (100 % offline via CleanOffice)...");
             var pdfBytes = _cleanOfficeSuite.ExportReportToPdf(
                 report,
-                markdownBody: ReportBodyEditorTextBox.Text ?? report.Body,
+                bodyMarkdown: ReportBodyEditorTextBox.Text ?? report.Body,
                 includeCitations: ShowCitationsCheckBox?.IsChecked == true,
-                isDarkMode: false);
+                archivalPdfA3b: false);
 
             File.WriteAllBytes(saveDialog.FileName, pdfBytes);
             // The size uses integer division, so 1500 bytes show as 1 KB and 900 bytes as 0 KB.
@@ -504,7 +504,7 @@ public partial class MainWindow : Window
             SetFooter("Erstelle Word-Dokument (.docx) 100 % offline via CleanOffice...");
             var docxBytes = _cleanOfficeSuite.ExportReportToDocx(
                 report,
-                markdownBody: ReportBodyEditorTextBox.Text ?? report.Body,
+                bodyMarkdown: ReportBodyEditorTextBox.Text ?? report.Body,
                 includeCitations: ShowCitationsCheckBox?.IsChecked == true);
 
             File.WriteAllBytes(saveDialog.FileName, docxBytes);
