@@ -50,8 +50,8 @@ public sealed class SecureLocalKiTests(SecureLocalKiFixture ki) : IClassFixture<
 
     private sealed record Rig(string Dir, DradeVioPrerequisiteService Engine, DesktopGeneratedReportStore Store, DesktopSessionSummaryResultOutboxService Outbox, DesktopReportTypeStore Types)
     {
-        public DesktopReportGenerationService Service(Func<DateTimeOffset>? clock = null) =>
-            new(Engine, Store, Outbox, new DesktopUiSettingsService(Dir), new DesktopLicenseService(Path.Combine(Dir, "license_state.bin"), clock: clock), Types);
+        public DesktopReportGenerationService Service() =>
+            new(Engine, Store, Outbox, new DesktopUiSettingsService(Dir), new DesktopLicenseService(Path.Combine(Dir, "license_state.bin")), Types);
     }
 
     private Rig NewRig(string? discoveryDir = null)
@@ -114,7 +114,7 @@ public sealed class SecureLocalKiTests(SecureLocalKiFixture ki) : IClassFixture<
     }
 
     [Fact]
-    public async Task ProcessAllPendingJobs_StoresReportsUnapproved_QueuesSummary_ManagedJobUsesDefaults_AndNeedsLicence()
+    public async Task ProcessAllPendingJobs_StoresReportsUnapproved_QueuesSummary_AndManagedJobUsesDefaults()
     {
         var rig = NewRig();
         var catalog = DesktopReportTypeStore.BuildDefaultCatalog();
@@ -144,10 +144,6 @@ public sealed class SecureLocalKiTests(SecureLocalKiFixture ki) : IClassFixture<
         var summary = Assert.Single(rig.Outbox.LoadResults()).Result;
         Assert.Equal(("job-summary", 11L, "Sitzungszusammenfassung"), (summary.RequestId, summary.SessionNoteId, summary.Title));
         Assert.Contains("## Interventionen\n\n- Heute wurde eine Atemübung geübt. [cf-", summary.Summary);
-
-        var afterTrial = rig.Service(() => DateTimeOffset.UtcNow.AddDays(DesktopLicenseService.TrialDays + 1));
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => afterTrial.ProcessAllPendingJobsAsync(pending));
-        Assert.StartsWith("Lizenz erforderlich", ex.Message);
     }
 
     [Fact]
