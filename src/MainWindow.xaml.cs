@@ -119,6 +119,7 @@ public partial class MainWindow : Window
                 // updated and no watch refresh or job pull happens.
                 if (!string.IsNullOrWhiteSpace(deviceName))
                 {
+                    RenderPairingInfo(_syncServer.GetCurrentPairingInfo());
                     await RefreshWatchStatusAsync();
                     await PullAndOptionallyProcessJobsAsync(silentWhenEmpty: true);
                 }

@@ -159,7 +159,7 @@ public sealed class DradeVioClinicalHttpsClient : IDisposable
 
     public async Task<DradeVioServiceInfo> GetServiceInfoAsync(CancellationToken ct = default)
     {
-        using var resp = await _http.SendAsync(new HttpRequestMessage(HttpMethod.Get, _baseUrl + "/service/info") { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", _serviceToken) } }, ct);
+        using var resp = await _http.GetAsync(_baseUrl + "/service/info", ct);
         await EnsureSuccessOrThrowAsync(resp, ct);
         var json = await resp.Content.ReadAsStringAsync(ct);
         return JsonSerializer.Deserialize<DradeVioServiceInfo>(json, JsonOptions)
@@ -171,7 +171,7 @@ public sealed class DradeVioClinicalHttpsClient : IDisposable
         // Any language other than "en", case-insensitive, maps to "de", for example "fr" or null
         // both request "de".
         var normalizedLang = string.Equals(lang, "en", StringComparison.OrdinalIgnoreCase) ? "en" : "de";
-        using var resp = await _http.SendAsync(new HttpRequestMessage(HttpMethod.Get, _baseUrl + $"/templates?lang={normalizedLang}") { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", _serviceToken) } }, ct);
+        using var resp = await _http.GetAsync(_baseUrl + $"/templates?lang={normalizedLang}", ct);
         await EnsureSuccessOrThrowAsync(resp, ct);
         var json = await resp.Content.ReadAsStringAsync(ct);
         using var doc = JsonDocument.Parse(json);

@@ -38,7 +38,7 @@ public static class PvsGdtExportService
             ("9218", "02.10"), // GDT-Version seit 2.1.0
             ("8315", "PVS"),
             ("8316", "PRIBETRO"),
-            ("9206", "2"), // Zeichensatz: ANSI/ISO 8859-1
+            ("9206", "3"), // Zeichensatz: ANSI/ISO 8859-1
             ("3000", SanitizeSingleLine(string.IsNullOrWhiteSpace(report.Chiffre) ? $"PAT-{report.ClientId}" : report.Chiffre, 30)),
             ("3101", SanitizeSingleLine(string.IsNullOrWhiteSpace(report.ClientName) ? report.Chiffre : report.ClientName, 45)),
             ("8402", MapProcedureCode(report.TemplateId, settings.DefaultTherapyModality)),

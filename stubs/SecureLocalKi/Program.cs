@@ -4,8 +4,8 @@
  * 127.0.0.1 (--port, default 8443) with a self-signed certificate made at start, writes the service
  * token and the endpoint manifest (URL, certificate SHA-256 pin, credentials path) into the
  * discovery folder (--dir, else DRADEVIO_CLINICAL_SERVICE_DIR, else LocalApplicationData/PribeTro/
- * SecureLocalKI) and removes the manifest when it stops. Only requests with the bearer token are
- * answered: service/info, templates, and the preflight, generate and approve-and-export POSTs in
+ * SecureLocalKI) and removes the manifest when it stops. It answers service/info and templates as
+ * plain GETs, and with the bearer token only the preflight, generate and approve-and-export POSTs in
  * the pribetro-secure-transport-v1 envelope (the app's own EncryptTransportV1/DecryptTransportV1,
  * linked in). There is no language model: every sentence of the request's fragments goes to the
  * first section of the template whose keywords it contains, with a [cf-…] citation marker, and
@@ -69,7 +69,8 @@ app.Lifetime.ApplicationStopping.Register(() => File.Delete(endpointPath));
 
 app.Use(async (ctx, next) =>
 {
-    if (ctx.Request.Headers.Authorization.ToString() != "Bearer " + token)
+    // service/info and templates are plain GETs; every POST carries the bearer token.
+    if (!HttpMethods.IsGet(ctx.Request.Method) && ctx.Request.Headers.Authorization.ToString() != "Bearer " + token)
     {
         ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
         await ctx.Response.WriteAsJsonAsync(new { detail = "Service-Token fehlt oder ist ungültig." });
@@ -268,7 +269,7 @@ record Draft(string ReportId, string CaseId, string Chiffre, Template Template, 
     public string ApprovedBy { get; init; } = "";
     public DateTimeOffset ApprovedAt { get; init; }
 
-    /// <summary>One BDT treatment record: each line is length (3 digits), field id (4), value, CRLF; 8100 holds the record's byte length.</summary>
+    /// <summary>One BDT treatment record: each line is length (3 digits), field id (4), value, CRLF; 8100 holds the record's byte length. Lengths count UTF-8 bytes, the encoding in which the window writes the file.</summary>
     public string ToBdt()
     {
         var fields = new List<(string Id, string Value)> { ("3000", Chiffre), ("6200", ApprovedAt.ToLocalTime().ToString("ddMMyyyy")), ("6220", Template.Title) };
@@ -280,10 +281,10 @@ record Draft(string ReportId, string CaseId, string Chiffre, Template Template, 
         }
 
         fields.Add(("6227", "Fachlich freigegeben durch " + ApprovedBy));
-        static string Line(string id, string value) => $"{Encoding.Latin1.GetByteCount(value) + 9:D3}{id}{value}\r\n";
+        static string Line(string id, string value) => $"{Encoding.UTF8.GetByteCount(value) + 9:D3}{id}{value}\r\n";
         var head = Line("8000", "6200");
         var body = string.Concat(fields.Select(f => Line(f.Id, f.Value)));
-        var length = Encoding.Latin1.GetByteCount(head + body) + 14;
+        var length = Encoding.UTF8.GetByteCount(head + body) + 14;
         return head + Line("8100", length.ToString("D5")) + body;
     }
 

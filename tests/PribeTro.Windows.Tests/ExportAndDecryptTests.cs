@@ -38,7 +38,10 @@ public class ExportAndDecryptTests
             Assert.Contains("6228Gedrückte Stimmung, Schlafstörungen - seit Wochen.", records);
         }
 
-        Assert.Contains("6221Behandler: Dr. Weiß", Encoding.Latin1.GetString(File.ReadAllBytes(result.GdtFilePath)));
+        var gdt = Encoding.Latin1.GetString(File.ReadAllBytes(result.GdtFilePath));
+        Assert.Contains("6221Behandler: Dr. Weiß", gdt);
+        // 9206 = 3 declares ISO 8859-1, the charset of the bytes written (2 would be IBM CP437).
+        Assert.Contains("01092063\r\n", gdt);
     }
 
     [Fact]

@@ -6,6 +6,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using PribeTro.Windows.Models;
 using PribeTro.Windows.Services;
 
@@ -23,12 +24,8 @@ public sealed class SecureLocalKiFixture : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        // The stand-in is built beside the tests with the same configuration and framework.
-        var dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "PribeTro.Windows.Tests"), Path.Combine("stubs", "SecureLocalKi")), "SecureLocalKi.dll");
-        _process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            ArgumentList = { dll, "--port", port.ToString(), "--dir", Dir },
-        })!;
+        var dll = Path.Combine(AppContext.BaseDirectory, "SecureLocalKi.dll");
+        _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--port", port.ToString(), "--dir", Dir]))!;
         var manifest = Path.Combine(Dir, "clinical_service_endpoint.json");
         for (var i = 0; i < 300 && !File.Exists(manifest) && !_process.HasExited; i++)
             Thread.Sleep(100);
@@ -173,6 +170,11 @@ public sealed class SecureLocalKiTests(SecureLocalKiFixture ki) : IClassFixture<
         var export = await service.ApproveAndExportReportAsync(longitudinal, "Dr. Berg", null, "Passwort-123");
         Assert.Equal((true, "Dr. Berg"), (export.IsApproved, export.ApprovedBy));
         Assert.StartsWith("01380006200\r\n", export.BdtText);
+        // Each line's length and the 8100 total count the UTF-8 bytes in which MainWindow writes bdt_text ("über" has an umlaut).
+        var bdtLines = export.BdtText!.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        Assert.Contains(bdtLines, l => l.Contains("über"));
+        Assert.All(bdtLines, l => Assert.Equal(int.Parse(l[..3]), Encoding.UTF8.GetByteCount(l) + 2));
+        Assert.Equal($"8100{Encoding.UTF8.GetByteCount(export.BdtText):D5}", bdtLines[1][3..]);
         Assert.Contains(longitudinal.Report.DradeVioReportId, export.ProvenanceJson);
         Assert.Equal(body, new ReportDecryptor().DecryptFromJson(export.PsxSecureV3Json!, "export", "Passwort-123").Body);
         var reports = rig.Store.LoadReports();
@@ -194,7 +196,6 @@ public sealed class SecureLocalKiTests(SecureLocalKiFixture ki) : IClassFixture<
         var request = DesktopReportGenerationService.BuildGenerateRequest(Job("j", Transcript), "soap_de", new DesktopUiSettings(), "ephemeral");
 
         using var wrong = new DradeVioClinicalHttpsClient(status.EndpointBaseUrl, wrongToken, status.CertPinSha256);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<DradeVioClinicalApiException>(() => wrong.GetServiceInfoAsync())).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<DradeVioClinicalApiException>(() => wrong.RunPreflightAsync(request))).StatusCode);
 
         using var reloading = new DradeVioClinicalHttpsClient(status.EndpointBaseUrl, wrongToken, status.CertPinSha256, status.CredentialsFilePath);

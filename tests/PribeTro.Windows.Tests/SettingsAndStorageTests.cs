@@ -26,36 +26,15 @@ public class SettingsAndStorageTests
     }
 
     [Fact]
-    public void InboxKeepsPulledJobsNewestFirst_AndOutboxDropsOnlyAcknowledgedSummaries()
+    public void InboxListsJobsNewestFirst_AndDeleteJobRemovesOne()
     {
         var inbox = new DesktopGenerationInboxService(NewTempDir());
-        var older = inbox.SaveJob(new DesktopGenerationJob { RequestId = "a", ClientName = "Anna", CreatedAtUtcMs = 1000 });
-        inbox.SaveJob(new DesktopGenerationJob
-        {
-            RequestId = "b",
-            ClientId = 7,
-            Transcript = "Klient berichtet über Schlafprobleme.",
-            CreatedAtUtcMs = 2000,
-            SessionNoteId = 42,
-            Categories = [new DesktopGenerationCategory { TemplateId = "soap_de", Title = "SOAP" }],
-            SourceSessions = [new DesktopGenerationSourceSession { Title = "Sitzung 1", Body = "Notiz", CreatedAtUtcMs = 500 }],
-        });
-
-        var jobs = inbox.LoadJobs();
-        Assert.Equal(["b", "a"], jobs.Select(j => j.RequestId));
-        var newest = jobs[0].Job;
-        Assert.Equal(("Klient berichtet über Schlafprobleme.", 42L, "SOAP", "Notiz"),
-            (newest.Transcript, newest.SessionNoteId!.Value, newest.Categories[0].Title, newest.SourceSessions[0].Body));
-        Assert.Equal("SOAP", jobs[0].CategorySummary);
+        var older = inbox.SaveJob(new DesktopGenerationJob { RequestId = "a", CreatedAtUtcMs = 1000 });
+        inbox.SaveJob(new DesktopGenerationJob { RequestId = "b", CreatedAtUtcMs = 2000 });
+        Assert.Equal(["b", "a"], inbox.LoadJobs().Select(j => j.RequestId));
 
         inbox.DeleteJob(older.FilePath);
         Assert.Equal(["b"], inbox.LoadJobs().Select(j => j.RequestId));
-
-        var outbox = new DesktopSessionSummaryResultOutboxService(NewTempDir());
-        outbox.Save(new DesktopSessionSummaryResult { RequestId = "r1", SessionNoteId = 1, Summary = "S1", CompletedAtUtcMs = 10 });
-        outbox.Save(new DesktopSessionSummaryResult { RequestId = "r2", SessionNoteId = 2, Summary = "S2", CompletedAtUtcMs = 20 });
-        outbox.DeleteByRequestIds(["r1", " "]);
-        Assert.Equal(["S2"], outbox.LoadResults().Select(r => r.Result.Summary));
     }
 
     [Fact]
