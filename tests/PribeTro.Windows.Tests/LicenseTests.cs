@@ -4,9 +4,6 @@
  * key, and the Paddle checkout and order poll against the licence server stand-in
  * (stubs/LicenseServer), started as a child process on a free loopback port.
  */
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using PribeTro.Windows.Models;
 using PribeTro.Windows.Services;
@@ -70,11 +67,7 @@ public class LicenseTests
     [Fact]
     public async Task CheckoutAgainstTheStandInStaysPending_AndOnlyHttpsOrLoopbackServersAreUsed()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var server = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "LicenseServer.dll"), "--port", port.ToString()]) { RedirectStandardOutput = true })!;
+        using var server = StandInProcess.Start("LicenseServer.dll", out var port, redirectOutput: true);
         var ready = new TaskCompletionSource();
         server.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Now listening") == true) ready.TrySetResult(); };
         server.BeginOutputReadLine();

@@ -5,7 +5,6 @@
  */
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using PribeTro.Windows.Models;
 using PribeTro.Windows.Services;
@@ -20,17 +19,12 @@ public sealed class SecureLocalKiFixture : IDisposable
 
     public SecureLocalKiFixture()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var dll = Path.Combine(AppContext.BaseDirectory, "SecureLocalKi.dll");
-        _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--port", port.ToString(), "--dir", Dir]))!;
+        _process = StandInProcess.Start("SecureLocalKi.dll", out _, false, "--dir", Dir);
         var manifest = Path.Combine(Dir, "clinical_service_endpoint.json");
         for (var i = 0; i < 300 && !File.Exists(manifest) && !_process.HasExited; i++)
             Thread.Sleep(100);
         if (!File.Exists(manifest))
-            throw new InvalidOperationException("Secure Local KI stand-in did not start: " + dll);
+            throw new InvalidOperationException("Secure Local KI stand-in did not start.");
     }
 
     public void Dispose()
