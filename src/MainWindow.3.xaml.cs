@@ -290,8 +290,9 @@ public partial class MainWindow : Window
             ? (PreflightSupplementalNotesTextBox?.Text ?? string.Empty).Trim()
             : string.Empty;
         // Notes are appended after a blank line to each target job's in-memory TherapistNotes, or
-        // become the notes when there were none. The inbox files are not rewritten here.
-        if (!string.IsNullOrWhiteSpace(supplementalNotes))
+        // become the notes when there were none. The inbox files are not rewritten here. A run
+        // widened to all inbox jobs takes no notes, as they belong to one session.
+        if (!string.IsNullOrWhiteSpace(supplementalNotes) && !ReferenceEquals(targetJobs, jobs))
         {
             foreach (var t in targetJobs)
             {

@@ -314,8 +314,8 @@ public partial class MainWindow : Window
                     return;
                 case System.Windows.Input.Key.R when !sh:
                     // Ctrl+R and F5 call the same job pull with false.
-                    await PullAndOptionallyProcessJobsAsync(false);
                     e.Handled = true;
+                    await PullAndOptionallyProcessJobsAsync(false);
                     return;
                 case System.Windows.Input.Key.S when !sh: // Ctrl+S: Berichtstext bzw. Einstellungen speichern
                     // Ctrl+S saves the report body only when a report is open in the report
@@ -369,8 +369,8 @@ public partial class MainWindow : Window
         // has focus.
         if (key == System.Windows.Input.Key.F5 && !alt && !ctrl)
         {
-            await PullAndOptionallyProcessJobsAsync(false);
             e.Handled = true;
+            await PullAndOptionallyProcessJobsAsync(false);
             return;
         }
 

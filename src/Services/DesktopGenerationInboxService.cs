@@ -56,10 +56,9 @@ public sealed class DesktopGenerationInboxService
             .ToHashSet(StringComparer.Ordinal);
 
         var existingJobs = LoadJobs()
-            .GroupBy(job => job.RequestId, StringComparer.Ordinal)
-            .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
+            .ToLookup(job => job.RequestId, StringComparer.Ordinal);
 
-        foreach (var existing in existingJobs.Values.Where(job => !requestedIds.Contains(job.RequestId)))
+        foreach (var existing in existingJobs.SelectMany(group => group).Where(job => !requestedIds.Contains(job.RequestId)))
         {
             TryDelete(existing.FilePath);
         }
@@ -69,8 +68,8 @@ public sealed class DesktopGenerationInboxService
         {
             var item = SaveJob(job);
             saved.Add(item);
-            if (existingJobs.TryGetValue(job.RequestId, out var previous) &&
-                !string.Equals(previous.FilePath, item.FilePath, StringComparison.OrdinalIgnoreCase))
+            foreach (var previous in existingJobs[job.RequestId]
+                .Where(previous => !string.Equals(previous.FilePath, item.FilePath, StringComparison.OrdinalIgnoreCase)))
             {
                 TryDelete(previous.FilePath);
             }

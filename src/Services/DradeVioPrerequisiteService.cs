@@ -200,6 +200,10 @@ public sealed class DradeVioPrerequisiteService
                 $"Der lokale Secure Local KI Dienst ({baseUrl}) antwortet derzeit nicht.",
                 installDir, baseUrl, certPin, credPath);
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (TaskCanceledException)
         {
             return new DradeVioStatus(
@@ -330,7 +334,7 @@ public sealed class DradeVioPrerequisiteService
         try
         {
             // Readiness is judged only by the polling below, not by the started process.
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
         }
         catch (Exception ex)
         {

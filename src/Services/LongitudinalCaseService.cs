@@ -184,9 +184,9 @@ public static partial class LongitudinalCaseService
         foreach (var stored in chronologicalReports)
         {
             var r = stored.Report;
-            // A report without a timestamp is dated at the current time, so its scores look like
-            // the newest.
-            var date = r.CreatedAtUtcMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(r.CreatedAtUtcMs) : DateTimeOffset.UtcNow;
+            // A report without a timestamp is dated at the 1970 epoch, matching its place as the
+            // oldest in the chronological order.
+            var date = r.CreatedAtUtcMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(r.CreatedAtUtcMs) : DateTimeOffset.UnixEpoch;
             var content = r.Body + "\n" + r.SourceTranscript;
 
             // Duplicates are tracked per report only. "phq-9: 12" in the body and "PHQ-9 = 12" in

@@ -62,7 +62,8 @@ public static class PortableStoragePaths
         get
         {
             // Returns the first of these folders that already exists. If none exists, the first
-            // one under the executable folder is created and returned.
+            // one under the executable folder is created and returned, or, where that folder is
+            // read-only, the one under the data root.
             string[] searchRoots =
             {
                 Path.Combine(ExecutableDir, "Assets", "Mobile"),
@@ -77,7 +78,14 @@ public static class PortableStoragePaths
                 }
             }
 
-            return EnsureDirectory(Path.Combine(ExecutableDir, "Assets", "Mobile"));
+            try
+            {
+                return EnsureDirectory(Path.Combine(ExecutableDir, "Assets", "Mobile"));
+            }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
+            {
+                return EnsureDirectory(searchRoots[2]);
+            }
         }
     }
 

@@ -65,8 +65,8 @@ public static class ReportCompletenessAnalyzer
         }
 
         // Surrounding emphasis markers are stripped so "**Nicht erwähnt.**" also counts as a
-        // placeholder; blank lines never do.
-        var trimmed = line.Trim().Trim('*', '_', '`');
+        // placeholder, and so is the space they leave, as in "* Nicht erwähnt."; blank lines never do.
+        var trimmed = line.Trim().Trim('*', '_', '`').Trim();
         return MissingLineRegex.IsMatch(trimmed);
     }
 

@@ -66,6 +66,7 @@ public class ReportAnalysisTests
         Assert.Equal(["Einordnung"], partial.MissingSections);
         Assert.Equal("Nicht erwähnt.", open.Substring(partial.FirstMissingPlaceholderIndex, partial.FirstMissingPlaceholderLength));
         Assert.Equal(86, partial.PercentComplete);
+        Assert.Equal(["Einordnung"], ReportCompletenessAnalyzer.Analyze(open.Replace("Nicht erwähnt.", "* Nicht erwähnt.")).MissingSections);
 
         var ready = GutachterReadinessAnalyzer.Evaluate(complete);
         Assert.Equal((7, 100, true), (ready.CoveredCount, ready.ScorePercent, ready.IsGutachterReady));
