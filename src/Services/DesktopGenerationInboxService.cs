@@ -69,7 +69,7 @@ public sealed class DesktopGenerationInboxService
             var item = SaveJob(job);
             saved.Add(item);
             foreach (var previous in existingJobs[job.RequestId]
-                .Where(previous => !string.Equals(previous.FilePath, item.FilePath, StringComparison.OrdinalIgnoreCase)))
+                .Where(stored => !string.Equals(stored.FilePath, item.FilePath, StringComparison.OrdinalIgnoreCase)))
             {
                 TryDelete(previous.FilePath);
             }
