@@ -182,29 +182,29 @@ public partial class MainWindow : Window
 
             // The awaited call runs on the UI context, so the UI elements can be set directly
             // afterwards.
-            var pf = await _reportGenerationService.RunPreflightForJobAsync(stored.Job, templateId);
+            var preflight = await _reportGenerationService.RunPreflightForJobAsync(stored.Job, templateId);
 
             var lines = new List<string>
             {
-                $"Vollständigkeit: {pf.ReadinessScorePct:0} % ({pf.CanonicalFactCount} erfasste Sitzungsangaben aus {pf.FragmentsReceived} Fragmenten)",
-                "Abgedeckt: " + (pf.CoveredSections.Count == 0 ? "–" : string.Join(", ", pf.CoveredSections)),
-                "Noch offen: " + (pf.MissingSections.Count == 0 ? "Alles vorhanden" : string.Join(", ", pf.MissingSections))
+                $"Vollständigkeit: {preflight.ReadinessScorePct:0} % ({preflight.CanonicalFactCount} erfasste Sitzungsangaben aus {preflight.FragmentsReceived} Fragmenten)",
+                "Abgedeckt: " + (preflight.CoveredSections.Count == 0 ? "–" : string.Join(", ", preflight.CoveredSections)),
+                "Noch offen: " + (preflight.MissingSections.Count == 0 ? "Alles vorhanden" : string.Join(", ", preflight.MissingSections))
             };
-            if (pf.Contradictions.Count > 0)
+            if (preflight.Contradictions.Count > 0)
             {
-                lines.Add("Hinweise / Widersprüche: " + string.Join("; ", pf.Contradictions));
+                lines.Add("Hinweise / Widersprüche: " + string.Join("; ", preflight.Contradictions));
             }
 
-            if (pf.ClinicianQuestions.Count > 0)
+            if (preflight.ClinicianQuestions.Count > 0)
             {
                 // Only the first three questions are listed, so the box stays short even when the
                 // check returns many.
-                lines.Add("Optionale Rückfragen: " + string.Join(" · ", pf.ClinicianQuestions.Take(3)));
+                lines.Add("Optionale Rückfragen: " + string.Join(" · ", preflight.ClinicianQuestions.Take(3)));
             }
 
             PreflightSummaryText.Text = string.Join(Environment.NewLine, lines);
             PreflightSummaryBox.Visibility = Visibility.Visible;
-            SetFooter($"Vollständigkeitsprüfung abgeschlossen ({pf.ReadinessScorePct:0} %).");
+            SetFooter($"Vollständigkeitsprüfung abgeschlossen ({preflight.ReadinessScorePct:0} %).");
         }
         catch (Exception ex)
         {
@@ -328,7 +328,7 @@ public partial class MainWindow : Window
             {
                 if (batch.CompletedJobIds.Count > 0)
                 {
-                    await _syncServer.AckGenerationJobsAsync(batch.CompletedJobIds!);
+                    await _syncServer.AckGenerationJobsAsync(batch.CompletedJobIds);
                 }
 
                 if (batch.GeneratedReports.Count > 0)
@@ -479,7 +479,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Mirrors the PDF export, but writes a .docx and passes no dark-mode option.
+    /// Mirrors the PDF export, but writes a .docx and passes no PDF/A-3b option.
     /// </summary>
     private void ExportDocxButton_Click(object sender, RoutedEventArgs e)
     {

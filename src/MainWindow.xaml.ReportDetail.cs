@@ -646,7 +646,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Fetches jobs without processing them afterwards, as the `false` argument requests.
+    /// Fetches jobs and, as the `false` argument (silentWhenEmpty) requests, reports an empty poll.
     /// </summary>
     private async void PullJobsButton_Click(object sender, RoutedEventArgs e)
     {

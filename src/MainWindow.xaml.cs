@@ -94,7 +94,7 @@ public partial class MainWindow : Window
     private bool _showingPendingSegment = true;
     private string _activeDeviceQrMode = "";
     /// <summary>
-    /// 0 = preview, 1 = edit, 2 = raw, matching the three segment buttons restyled in ApplyTheme.
+    /// 0 = preview, 1 = edit, 2 = raw, 3 = provenance, as SetReportViewMode sets them.
     /// </summary>
     private int _reportViewMode;
     /// <summary>

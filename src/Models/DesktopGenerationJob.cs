@@ -1,7 +1,7 @@
 /*
  * Session jobs that the phone hands over for report generation, the session summaries sent back
  * to it, and the report types the practice keeps enabled. The phone's JSON is camelCase, so the
- * job and summary carry camelCase names like LocalDesktopGeneratedReport beside them.
+ * job and summary carry camelCase names, as LocalDesktopGeneratedReport does.
  */
 using System.Text.Json.Serialization;
 

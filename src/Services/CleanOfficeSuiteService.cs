@@ -363,7 +363,7 @@ public sealed class CleanOfficeSuiteService
         if (string.IsNullOrWhiteSpace(raw)) return fallback;
         var invalid = Path.GetInvalidFileNameChars();
         var safe = new string(raw.Trim().Select(c => invalid.Contains(c) ? '_' : c).ToArray());
-        safe = System.Text.RegularExpressions.Regex.Replace(safe, @"\s+", "_");
+        safe = Regex.Replace(safe, @"\s+", "_");
         return string.IsNullOrWhiteSpace(safe) ? fallback : safe[..Math.Min(safe.Length, 48)];
     }
 

@@ -441,7 +441,7 @@ public sealed class DesktopReportGenerationService
         // The title fallback appends the count, e.g. target 'Verlaufsbericht' with 3 reports gives
         // 'Verlaufsbericht (3 Sitzungen)'. The model label ignores the status model name here and
         // shows only the synthesis mode.
-        var supervisedWrapper = new LocalDesktopGeneratedReport
+        var longitudinalReport = new LocalDesktopGeneratedReport
         {
             ReportId = string.IsNullOrWhiteSpace(response.ReportId) ? $"rep-{Guid.NewGuid():N}"[..16] : response.ReportId,
             DradeVioReportId = response.ReportId,
@@ -468,7 +468,7 @@ public sealed class DesktopReportGenerationService
             ApprovedBy = string.Empty,
         };
 
-        return _reportStore.Save(supervisedWrapper);
+        return _reportStore.Save(longitudinalReport);
     }
 
     /// <summary>
@@ -921,7 +921,7 @@ public sealed class DesktopReportGenerationService
         var normalized = modality.Trim().ToUpperInvariant();
         // Accepts only five codes, compared after trimming and upper-casing. Anything else,
         // including blank, becomes VT. Example: ' tp ' becomes 'TP'.
-        return normalized is "VT" or "TP" or "AP" or "ST" or "EMDR" ? modality.Trim().ToUpperInvariant() : "VT";
+        return normalized is "VT" or "TP" or "AP" or "ST" or "EMDR" ? normalized : "VT";
     }
 
     /// <summary>

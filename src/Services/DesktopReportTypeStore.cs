@@ -11,7 +11,7 @@ public sealed class DesktopReportTypeStore
     {
         _storagePath = string.IsNullOrWhiteSpace(storagePathOverride)
             ? Path.Combine(PortableStoragePaths.DataRoot, "report_types.json")
-            : storagePathOverride!;
+            : storagePathOverride;
     }
 
     public IReadOnlyList<DesktopReportTypePreference> Load()

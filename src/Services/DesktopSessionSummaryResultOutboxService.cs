@@ -11,7 +11,7 @@ public sealed class DesktopSessionSummaryResultOutboxService
     {
         _root = string.IsNullOrWhiteSpace(rootOverride)
             ? PortableStoragePaths.OutboxDir
-            : rootOverride!;
+            : rootOverride;
     }
 
     public IReadOnlyList<StoredDesktopSessionSummaryResult> LoadResults()

@@ -334,8 +334,8 @@ public sealed class DesktopSyncServer : IDisposable
     {
         var result = await SendRpcAsync(new { type = "getReport", reportId }, ct);
         var reportJson = result["report"]?.ToJsonString();
-        // A reply without a "report" node throws, which also drops the connection because
-        // SendRpcAsync already returned.
+        // A reply without a "report" node throws, but the connection stays, because SendRpcAsync
+        // already returned.
         if (reportJson is null)
             throw new InvalidOperationException("Berichtsdaten fehlen in der Antwort vom Smartphone.");
 

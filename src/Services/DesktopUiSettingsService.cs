@@ -32,19 +32,19 @@ public sealed class DesktopUiSettingsService
             {
                 // A missing file is not an error; Load returns the same defaults it uses for
                 // unreadable content.
-                return new DesktopUiSettings(true, true, true, "", "VT", "ADULT", "", "de", "", "https://license.example", false, "", "", "", "", "", "BALANCED", "");
+                return new DesktopUiSettings();
             }
 
             var protectedData = File.ReadAllBytes(_settingsFilePath);
             var raw = PortableStoragePaths.UnprotectBytes(protectedData);
             var settings = JsonSerializer.Deserialize<DesktopUiSettings>(raw);
-            return settings ?? new DesktopUiSettings(true, true, true, "", "VT", "ADULT", "", "de", "", "https://license.example", false, "", "", "", "", "", "BALANCED", "");
+            return settings ?? new DesktopUiSettings();
         }
         catch
         {
             // Any failure while reading, unprotecting or deserializing, such as a corrupt file,
             // yields the defaults instead of an exception.
-            return new DesktopUiSettings(true, true, true, "", "VT", "ADULT", "", "de", "", "https://license.example", false, "", "", "", "", "", "BALANCED", "");
+            return new DesktopUiSettings();
         }
     }
 

@@ -147,7 +147,7 @@ public sealed class DradeVioClinicalHttpsClient : IDisposable
             return true;
         }
 
-        return System.Net.IPAddress.TryParse(normalized, out var ip) && IPAddress.IsLoopback(ip);
+        return IPAddress.TryParse(normalized, out var ip) && IPAddress.IsLoopback(ip);
     }
 
     /// <summary>
@@ -308,9 +308,9 @@ public sealed class DradeVioClinicalHttpsClient : IDisposable
                 provenance = provEl.GetRawText();
             }
 
-            if (exports.TryGetProperty("psxsecure_v3", out var pxsEl) && pxsEl.ValueKind != JsonValueKind.Null)
+            if (exports.TryGetProperty("psxsecure_v3", out var psxEl) && psxEl.ValueKind != JsonValueKind.Null)
             {
-                psxSecure = pxsEl.GetRawText();
+                psxSecure = psxEl.GetRawText();
             }
         }
 

@@ -454,8 +454,8 @@ public sealed class DradeVioPrerequisiteService
     {
         var uninstallKeys = new[]
         {
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{5F6B3D32-5F8E-4695-A4BA-68795FC41C1F}_is1",
-            @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{5F6B3D32-5F8E-4695-A4BA-68795FC41C1F}_is1"
+            $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{DradeVioInnoAppId}",
+            $@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{DradeVioInnoAppId}"
         };
         // The per-user hive is searched before the machine hive, and the native view before the
         // 32-bit view. The location is accepted only if the directory still exists.

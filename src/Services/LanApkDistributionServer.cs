@@ -74,7 +74,7 @@ public sealed class LanApkDistributionServer : IDisposable
         // A null, empty or whitespace override falls back to the default staging path.
         _stagingDir = string.IsNullOrWhiteSpace(stagingDirOverride)
             ? PortableStoragePaths.MobileApkStagingDir
-            : stagingDirOverride!;
+            : stagingDirOverride;
     }
 
     public ApkDownloadSessionInfo GetStatus()
@@ -294,7 +294,6 @@ public sealed class LanApkDistributionServer : IDisposable
                     return;
                 }
 
-                // drain headers
                 for (var i = 0; i < 64; i++)
                 {
                     // Reads and discards up to 64 header lines, stopping at the blank line that

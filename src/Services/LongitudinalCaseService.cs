@@ -87,7 +87,7 @@ public static partial class LongitudinalCaseService
             // latest report. A client with neither name nor chiffre and an id of 0 shows as
             // "Klient #0".
             var displayName = !string.IsNullOrWhiteSpace(latest.ClientName) ? latest.ClientName
-                : !string.IsNullOrWhiteSpace(latest.Chiffre) ? latest.Chiffre!
+                : !string.IsNullOrWhiteSpace(latest.Chiffre) ? latest.Chiffre
                 : $"Klient #{latest.ClientId}";
 
             result.Add(new LongitudinalClientTimeline(
@@ -154,7 +154,7 @@ public static partial class LongitudinalCaseService
 
         // The "N" format gives 32 hex digits without hyphens, which makes each request id unique
         // under the "longitudinal-" prefix.
-        var job = new DesktopGenerationJob
+        return new DesktopGenerationJob
         {
             RequestId = $"longitudinal-{Guid.NewGuid():N}",
             ClientId = latest.ClientId,
@@ -174,8 +174,6 @@ public static partial class LongitudinalCaseService
                 }
             }
         };
-
-        return job;
     }
 
     public static IReadOnlyList<PsychometricScorePoint> ExtractPsychometricScores(IEnumerable<StoredDesktopGeneratedReport> chronologicalReports)
@@ -222,7 +220,7 @@ public static partial class LongitudinalCaseService
         if (!string.IsNullOrWhiteSpace(r.Chiffre))
         {
             // Trimming and lowercasing make " AB12 " and "ab12" land in the same group.
-            return $"chiffre:{r.Chiffre!.Trim().ToLowerInvariant()}";
+            return $"chiffre:{r.Chiffre.Trim().ToLowerInvariant()}";
         }
 
         if (r.ClientId > 0)

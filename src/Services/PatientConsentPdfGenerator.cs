@@ -49,7 +49,6 @@ public static class PatientConsentPdfGenerator
             : practiceOrTherapistName.Trim();
 
         var stream = new StringBuilder();
-        var inv = CultureInfo.InvariantCulture;
 
         // Top accent bar
         SetFillColor(0.0, 0.443, 0.89, stream);
@@ -63,20 +62,20 @@ public static class PatientConsentPdfGenerator
         // behind the badge text drawn at y + 1.5.
         FillRect(MarginX, y - 4, 232, 18, stream);
         SetFillColor(0.0, 0.376, 0.753, stream);
-        AppendText("F2", 8.5, MarginX + 8, y + 1.5, "100 % LOKAL  ·  OHNE INTERNET  ·  PRIVAT", stream);
+        AppendText(FontBold, 8.5, MarginX + 8, y + 1.5, "100 % LOKAL  ·  OHNE INTERNET  ·  PRIVAT", stream);
 
         y -= 30.0;
         SetFillColor(0.114, 0.114, 0.122, stream);
-        AppendText("F2", 18.5, MarginX, y, "Einwilligung zur lokalen Gesprächsaufzeichnung", stream);
+        AppendText(FontBold, 18.5, MarginX, y, "Einwilligung zur lokalen Gesprächsaufzeichnung", stream);
         y -= 18;
         SetFillColor(82.0 / 255.0, 88.0 / 255.0, 102.0 / 255.0, stream);
-        AppendText("F1", 10.5, MarginX, y, "Für Ihre psychotherapeutische Behandlung – einfach, transparent und geschützt", stream);
+        AppendText(FontRegular, 10.5, MarginX, y, "Für Ihre psychotherapeutische Behandlung – einfach, transparent und geschützt", stream);
 
         y -= 20.0;
         SetFillColor(0.114, 0.114, 0.122, stream);
-        AppendText("F2", 9.5, MarginX, y, "Praxis / Behandelnde Person: ", stream);
+        AppendText(FontBold, 9.5, MarginX, y, "Praxis / Behandelnde Person: ", stream);
         // The value starts 148 points right of the margin, leaving room for the bold label.
-        AppendText("F1", 9.5, MarginX + 148, y, therapistLine, stream);
+        AppendText(FontRegular, 9.5, MarginX + 148, y, therapistLine, stream);
 
         y -= 10;
         SetStrokeColor(0.85, 0.87, 0.9, stream);
@@ -125,11 +124,11 @@ public static class PatientConsentPdfGenerator
 
         // Consent checkbox area card
         double cardTop = y;
-        double cardBottomTarget = 196.0;
+        double cardTargetHeight = 196.0;
         // The card aims to be 196 points tall, but its bottom is clamped at 56 so it stays above
         // the footer at y 30. For example, with cardTop 230 the bottom becomes max(56, 34) = 56
         // and the height 174.
-        double cardBottom = Math.Max(56.0, cardTop - cardBottomTarget);
+        double cardBottom = Math.Max(56.0, cardTop - cardTargetHeight);
         SetFillColor(249.0 / 255.0, 250.0 / 255.0, 252.0 / 255.0, stream);
         FillRect(MarginX, cardBottom, PageWidth - 2 * MarginX, (cardTop - cardBottom), stream);
         SetStrokeColor(0.78, 0.82, 0.88, stream);
@@ -138,7 +137,7 @@ public static class PatientConsentPdfGenerator
         // The checkbox rows and signature rows are positioned from the card top, not its bottom.
         double checkboxY = cardTop - 18.0;
         SetFillColor(0.114, 0.114, 0.122, stream);
-        AppendText("F2", 10.5, MarginX + 14, checkboxY, "Einverständniserklärung", stream);
+        AppendText(FontBold, 10.5, MarginX + 14, checkboxY, "Einverständniserklärung", stream);
 
         checkboxY -= 19.0;
         // Checkbox square
@@ -147,20 +146,20 @@ public static class PatientConsentPdfGenerator
         // it.
         StrokeRect(MarginX + 14, checkboxY - 1.5, 10, 10, 0.9, stream);
         SetFillColor(0.15, 0.18, 0.24, stream);
-        AppendText("F2", 9.5, MarginX + 30, checkboxY + 0.5, "Ja, ich bin damit einverstanden, dass meine Therapiesitzungen rein lokal zur", stream);
+        AppendText(FontBold, 9.5, MarginX + 30, checkboxY + 0.5, "Ja, ich bin damit einverstanden, dass meine Therapiesitzungen rein lokal zur", stream);
         checkboxY -= 13.0;
-        AppendText("F2", 9.5, MarginX + 30, checkboxY + 0.5, "Dokumentationsunterstützung aufgezeichnet und in Text umgewandelt werden.", stream);
+        AppendText(FontBold, 9.5, MarginX + 30, checkboxY + 0.5, "Dokumentationsunterstützung aufgezeichnet und in Text umgewandelt werden.", stream);
         checkboxY -= 20.0;
 
-        // Second checkbox or revocation statement
+        // Second checkbox: copy of this declaration
         StrokeRect(MarginX + 14, checkboxY - 1.5, 10, 10, 0.9, stream);
-        AppendText("F1", 9.3, MarginX + 30, checkboxY + 0.5, "Ich habe eine Kopie dieser Erklärung erhalten / kann jederzeit eine Kopie anfordern.", stream);
+        AppendText(FontRegular, 9.3, MarginX + 30, checkboxY + 0.5, "Ich habe eine Kopie dieser Erklärung erhalten / kann jederzeit eine Kopie anfordern.", stream);
         checkboxY -= 30.0;
 
         // Signature area
         SetFillColor(0.32, 0.35, 0.41, stream);
-        AppendText("F1", 8.8, MarginX + 14, checkboxY + 12, "Vor- und Nachname (Patient:in)", stream);
-        AppendText("F1", 8.8, MarginX + 300, checkboxY + 12, "Geburtsdatum (optional)", stream);
+        AppendText(FontRegular, 8.8, MarginX + 14, checkboxY + 12, "Vor- und Nachname (Patient:in)", stream);
+        AppendText(FontRegular, 8.8, MarginX + 300, checkboxY + 12, "Geburtsdatum (optional)", stream);
         SetStrokeColor(0.55, 0.6, 0.68, stream);
         // The patient-name line ends at x 326, before the second column begins at MarginX + 300 =
         // 348.
@@ -168,20 +167,20 @@ public static class PatientConsentPdfGenerator
         DrawLine(MarginX + 300, checkboxY, PageWidth - MarginX - 14, checkboxY, 0.7, stream);
 
         checkboxY -= 44.0;
-        AppendText("F1", 8.8, MarginX + 14, checkboxY + 12, "Ort, Datum", stream);
-        AppendText("F1", 8.8, MarginX + 210, checkboxY + 12, "Unterschrift Patient:in (bzw. Sorgeberechtigte bei Minderjährigen)", stream);
+        AppendText(FontRegular, 8.8, MarginX + 14, checkboxY + 12, "Ort, Datum", stream);
+        AppendText(FontRegular, 8.8, MarginX + 210, checkboxY + 12, "Unterschrift Patient:in (bzw. Sorgeberechtigte bei Minderjährigen)", stream);
         // The line ends at x 236, before the signature column starts at MarginX + 210 = 258.
         DrawLine(MarginX + 14, checkboxY, 236, checkboxY, 0.7, stream);
         DrawLine(MarginX + 210, checkboxY, PageWidth - MarginX - 14, checkboxY, 0.7, stream);
 
         checkboxY -= 20.0;
         SetFillColor(0.45, 0.49, 0.56, stream);
-        AppendText("F1", 8.0, MarginX + 14, checkboxY, "Hinweis: Ein Widerruf ist jederzeit mündlich oder schriftlich möglich und wird in der Akte vermerkt.", stream);
+        AppendText(FontRegular, 8.0, MarginX + 14, checkboxY, "Hinweis: Ein Widerruf ist jederzeit mündlich oder schriftlich möglich und wird in der Akte vermerkt.", stream);
 
         // Footer
         SetFillColor(0.5, 0.54, 0.6, stream);
         // The footer uses an absolute y of 30, independent of the cursor above.
-        AppendText("F1", 8.0, MarginX, 30, "Vertrauliche Praxisunterlage · Verbleibt in Ihrer Patientenakte (§ 630f BGB) · Lokale Verarbeitung ohne Cloud (PribeTro)", stream);
+        AppendText(FontRegular, 8.0, MarginX, 30, "Vertrauliche Praxisunterlage · Verbleibt in Ihrer Patientenakte (§ 630f BGB) · Lokale Verarbeitung ohne Cloud (PribeTro)", stream);
 
         return BuildSinglePagePdf(stream.ToString());
     }
@@ -376,12 +375,12 @@ public static class PatientConsentPdfGenerator
 
     /// <summary>
     /// Returns the baseline for the next line, startY minus lines × leading. For example, three
-    /// lines from 100 with leading 13.2 return 60.4. maxChars is truncated to an int for WrapText.
+    /// lines from 100 with leading 13.2 return 60.4.
     /// </summary>
-    private static double DrawParagraph(string fontKey, double size, double x, double startY, double maxChars, double leading, string text, StringBuilder stream)
+    private static double DrawParagraph(string fontKey, double size, double x, double startY, int maxChars, double leading, string text, StringBuilder stream)
     {
         double yPos = startY;
-        foreach (string line in WrapText(text, (int)maxChars))
+        foreach (string line in WrapText(text, maxChars))
         {
             AppendText(fontKey, size, x, yPos, line, stream);
             yPos -= leading;

@@ -138,9 +138,7 @@ public static class PvsGdtExportService
         var dataLines = new List<byte[]>();
         foreach (var item in fieldsWithout8100)
         {
-            var fieldCode = item.FieldCode;
-            var value = item.Value;
-            dataLines.Add(EncodeLine(fieldCode, value));
+            dataLines.Add(EncodeLine(item.FieldCode, item.Value));
         }
 
         var dataLength = dataLines.Sum(b => b.Length);
@@ -148,7 +146,7 @@ public static class PvsGdtExportService
         // data bytes give a guess of 500. The line is 14 bytes, 486 + 14 = 500 matches, and the
         // loop exits on the first pass. Only totals of 100000 or more make D5 print six digits and
         // need another pass.
-        var targetTotal = dataLength + 14; // Initial guess: data + 14 (8100 field with value "99999")
+        var targetTotal = dataLength + 14;
         
         // Iterative calculation to accommodate digit length changes
         for (var iter = 0; iter < 4; iter++)

@@ -6,10 +6,6 @@
  * body to a one-line plain-text preview. The only state is a set of compiled, read-only regexes.
  */
 using System.Linq;
-// ReportCatalogService.cs
-//
-// Fachdienst für Berichte: filtert, gruppiert und suchen
-// gespeicherte Berichte auf der Grundlage einer Mandanteneinheit bzw. des aktuellen Dossiers.
 
 namespace PribeTro.Windows.Services;
 

@@ -96,12 +96,12 @@ public sealed class ReportDecryptor
             // editing any of these envelope fields fails the tag check.
             var effectiveKeyEpoch = envelope.KeyEpoch > 0 ? envelope.KeyEpoch : 1;
             var aad = Encoding.UTF8.GetBytes($"{FormatVersionV3}|{envelope.ExpiresAtUtcMs}|{envelope.Iterations}|{effectiveKeyEpoch}");
-            var ciphertextBytes = new byte[ciphertext.Length];
+            var plaintextBytes = new byte[ciphertext.Length];
             // With a 16-byte tag size, AuthTagB64 must decode to 16 bytes; a wrong passphrase or
             // altered data makes Decrypt throw a CryptographicException and yield no plaintext.
             using var aesGcm = new AesGcm(key, 16);
-            aesGcm.Decrypt(iv, ciphertext, authTag, ciphertextBytes, aad);
-            plaintext = Encoding.UTF8.GetString(ciphertextBytes);
+            aesGcm.Decrypt(iv, ciphertext, authTag, plaintextBytes, aad);
+            plaintext = Encoding.UTF8.GetString(plaintextBytes);
         }
         else
         {
