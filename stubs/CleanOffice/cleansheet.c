@@ -16,7 +16,7 @@ typedef struct {
     unsigned row, col;
     char *text;    /* the value as set, formulas with their leading "=" */
     int isNumber;  /* plain numbers and computed formula results */
-    int isError;   /* 1 #NAME? (unknown formula), 2 #DIV/0! (AVERAGE without numbers) */
+    int errorCode;   /* 1 #NAME? (unknown formula), 2 #DIV/0! (AVERAGE without numbers) */
     double number;
 } cell;
 
@@ -93,7 +93,7 @@ int cleansheet_wb_set_cell(uint64_t handle, uint32_t sheetIdx, const char *a1, c
     return 0;
 }
 
-/* Evaluates FUNC(A1:B2) or FUNC(A1:B2,criterion); returns 0 and sets *result, or an isError code. */
+/* Evaluates FUNC(A1:B2) or FUNC(A1:B2,criterion); returns 0 and sets *result, or an error code. */
 static int evaluate(workbook *wb, const char *formula, double *result)
 {
     char name[16] = { 0 };
@@ -143,8 +143,8 @@ int cleansheet_wb_recalc(uint64_t handle)
         cell *c = &wb->cells[i];
         if (c->text[0] != '=') continue;
         c->number = 0;
-        c->isError = evaluate(wb, c->text + 1, &c->number);
-        c->isNumber = !c->isError;
+        c->errorCode = evaluate(wb, c->text + 1, &c->number);
+        c->isNumber = !c->errorCode;
     }
     return 0;
 }
@@ -179,14 +179,14 @@ static void sheet_xml(workbook *wb, cz_buf *b)
         address(ref, c->col, c->row);
         int formula = c->text[0] == '=';
         snprintf(tmp, sizeof tmp, "<c r=\"%s\"%s>", ref,
-                 c->isError ? " t=\"e\"" : c->isNumber ? "" : formula ? " t=\"str\"" : " t=\"inlineStr\"");
+                 c->errorCode ? " t=\"e\"" : c->isNumber ? "" : formula ? " t=\"str\"" : " t=\"inlineStr\"");
         cz_puts(b, tmp);
         if (formula) {
             cz_puts(b, "<f>");
             cz_xml(b, c->text + 1, strlen(c->text + 1));
             cz_puts(b, "</f>");
         }
-        if (c->isError) cz_puts(b, c->isError == 1 ? "<v>#NAME?</v>" : "<v>#DIV/0!</v>");
+        if (c->errorCode) cz_puts(b, c->errorCode == 1 ? "<v>#NAME?</v>" : "<v>#DIV/0!</v>");
         else if (c->isNumber) {
             snprintf(tmp, sizeof tmp, "<v>%.15g</v>", c->number);
             cz_puts(b, tmp);

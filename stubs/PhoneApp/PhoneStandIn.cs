@@ -40,7 +40,7 @@ public sealed record PhoneState(string DeviceId, string DeviceToken, List<string
 
 public sealed class PhoneStandIn : IDisposable
 {
-    private static readonly JsonSerializerOptions StateJsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions IndentedJsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     private readonly PhoneStandInOptions _options;
     private PhoneState _state;
@@ -53,7 +53,7 @@ public sealed class PhoneStandIn : IDisposable
     {
         _options = options;
         _state = File.Exists(options.StateFile)
-            ? JsonSerializer.Deserialize<PhoneState>(File.ReadAllText(options.StateFile), StateJsonOptions)!
+            ? JsonSerializer.Deserialize<PhoneState>(File.ReadAllText(options.StateFile), IndentedJsonOptions)!
             : new PhoneState(Guid.NewGuid().ToString("N"), string.Empty, []);
     }
 
@@ -220,7 +220,7 @@ public sealed class PhoneStandIn : IDisposable
 
             var name = $"{prefix}-{item["reportId"] ?? item["requestId"]}-{item["sessionNoteId"]}";
             var safeName = string.Concat(name.Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_')).TrimEnd('-');
-            File.WriteAllText(Path.Combine(_options.ReceivedDir, safeName + ".json"), item.ToJsonString(StateJsonOptions));
+            File.WriteAllText(Path.Combine(_options.ReceivedDir, safeName + ".json"), item.ToJsonString(IndentedJsonOptions));
             acked.Add(RequestIdOf(item));
         }
 
@@ -260,7 +260,7 @@ public sealed class PhoneStandIn : IDisposable
     private void SaveState(PhoneState state)
     {
         _state = state;
-        File.WriteAllText(_options.StateFile, JsonSerializer.Serialize(state, StateJsonOptions));
+        File.WriteAllText(_options.StateFile, JsonSerializer.Serialize(state, IndentedJsonOptions));
     }
 
     private async Task WriteLineAsync(JsonObject message, CancellationToken ct)

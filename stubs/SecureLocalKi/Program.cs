@@ -105,35 +105,35 @@ api.MapGet("/templates", (string? lang) => Results.Json(new
     }),
 }));
 
-api.MapPost("/pribetro/secure-preflight", (HttpRequest http) => Sealed<DradeVioGenerateRequest>(http, (q, _) =>
+api.MapPost("/pribetro/secure-preflight", (HttpRequest http) => Sealed<DradeVioGenerateRequest>(http, (request, _) =>
 {
-    if (Catalog.Analyze(q) is not { } a)
-        return UnknownTemplate(q.TemplateId);
+    if (Catalog.Analyze(request) is not { } analysis)
+        return UnknownTemplate(request.TemplateId);
     return Reply(new
     {
         preflight = new
         {
-            readiness_score_pct = a.ReadinessPct,
-            covered_sections = a.Covered.Select(s => s.Heading),
-            missing_sections = a.Missing.Select(s => s.Heading),
-            clinician_questions = a.Missing.Select(s => s.Question),
+            readiness_score_pct = analysis.ReadinessPct,
+            covered_sections = analysis.Covered.Select(s => s.Heading),
+            missing_sections = analysis.Missing.Select(s => s.Heading),
+            clinician_questions = analysis.Missing.Select(s => s.Question),
         },
-        conglomeration = new { fragments_received = q.Fragments.Count, canonical_fact_count = a.Facts.Count },
+        conglomeration = new { fragments_received = request.Fragments.Count, canonical_fact_count = analysis.Facts.Count },
     });
 }));
 
-api.MapPost("/pribetro/secure-generate", (HttpRequest http) => Sealed<DradeVioGenerateRequest>(http, (q, _) =>
+api.MapPost("/pribetro/secure-generate", (HttpRequest http) => Sealed<DradeVioGenerateRequest>(http, (request, _) =>
 {
     var watch = Stopwatch.StartNew();
-    if (Catalog.Analyze(q) is not { } a)
-        return UnknownTemplate(q.TemplateId);
-    var chiffre = "CH-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(q.CaseId)))[..6];
-    var markdown = a.ToMarkdown(chiffre, q.TherapistName, q.IncludeInlineCitations);
+    if (Catalog.Analyze(request) is not { } analysis)
+        return UnknownTemplate(request.TemplateId);
+    var chiffre = "CH-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(request.CaseId)))[..6];
+    var markdown = analysis.ToMarkdown(chiffre, request.TherapistName, request.IncludeInlineCitations);
     // A claim is unsupported when its text is not found in the fragment it cites.
-    var unsupported = a.Facts.Count(f => !q.Fragments[f.Fragment].Content.Contains(f.Text, StringComparison.Ordinal));
-    var errors = a.Facts.Count == 0 ? new[] { "Keine verwertbaren Sitzungsaussagen in den Fragmenten." } : Array.Empty<string>();
-    var draft = new Draft($"rep-{Guid.NewGuid():N}"[..16], q.CaseId, chiffre, a.Template, markdown,
-        Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(markdown))), a.Facts,
+    var unsupported = analysis.Facts.Count(f => !request.Fragments[f.Fragment].Content.Contains(f.Text, StringComparison.Ordinal));
+    var errors = analysis.Facts.Count == 0 ? new[] { "Keine verwertbaren Sitzungsaussagen in den Fragmenten." } : Array.Empty<string>();
+    var draft = new Draft($"rep-{Guid.NewGuid():N}"[..16], request.CaseId, chiffre, analysis.Template, markdown,
+        Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(markdown))), analysis.Facts,
         DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     reports[draft.ReportId] = draft;
     return Reply(new
@@ -141,12 +141,12 @@ api.MapPost("/pribetro/secure-generate", (HttpRequest http) => Sealed<DradeVioGe
         draft = new
         {
             report_id = draft.ReportId,
-            case_id = q.CaseId,
-            document_type = a.Template.Id,
-            title = a.Template.Title,
+            case_id = request.CaseId,
+            document_type = analysis.Template.Id,
+            title = analysis.Template.Title,
             markdown_content = markdown,
-            claims = a.Facts.Select(f => new { claim_id = f.Id, text = f.Text, fragment_index = f.Fragment, session_number = q.Fragments[f.Fragment].SessionNumber }),
-            missing_items = a.Missing.Select(s => s.Heading),
+            claims = analysis.Facts.Select(f => new { claim_id = f.Id, text = f.Text, fragment_index = f.Fragment, session_number = request.Fragments[f.Fragment].SessionNumber }),
+            missing_items = analysis.Missing.Select(s => s.Heading),
         },
         chiffre,
         synthesis_mode = "PURE_SYMBOLIC",
@@ -155,43 +155,43 @@ api.MapPost("/pribetro/secure-generate", (HttpRequest http) => Sealed<DradeVioGe
         {
             is_valid = errors.Length == 0 && unsupported == 0,
             errors,
-            warnings = a.Missing.Select(s => $"Abschnitt ohne Material: {s.Heading}"),
+            warnings = analysis.Missing.Select(s => $"Abschnitt ohne Material: {s.Heading}"),
             layer1_evidence = new { unsupported_claims = unsupported },
             layer4_mica_digest = draft.Digest,
         },
-        preflight = new { readiness_score_pct = a.ReadinessPct },
+        preflight = new { readiness_score_pct = analysis.ReadinessPct },
     });
 }));
 
-api.MapPost("/pribetro/secure-approve-and-export", (HttpRequest http) => Sealed<DradeVioApproveExportRequest>(http, (q, ttlHours) =>
+api.MapPost("/pribetro/secure-approve-and-export", (HttpRequest http) => Sealed<DradeVioApproveExportRequest>(http, (request, ttlHours) =>
 {
-    if (!reports.TryGetValue(q.ReportId, out var draft))
-        return Results.Json(new { detail = $"Bericht '{q.ReportId}' ist Secure Local KI nicht bekannt." }, statusCode: StatusCodes.Status404NotFound);
+    if (!reports.TryGetValue(request.ReportId, out var draft))
+        return Results.Json(new { detail = $"Bericht '{request.ReportId}' ist Secure Local KI nicht bekannt." }, statusCode: StatusCodes.Status404NotFound);
     var at = DateTimeOffset.UtcNow;
-    reports[draft.ReportId] = draft = draft with { ApprovedBy = q.ApproverId, ApprovedAt = at };
+    reports[draft.ReportId] = draft = draft with { ApprovedBy = request.ApproverId, ApprovedAt = at };
     var exports = new Dictionary<string, object>();
-    if (q.Exports.Contains("bdt"))
+    if (request.Exports.Contains("bdt"))
         exports["bdt_text"] = draft.ToBdt();
-    if (q.Exports.Contains("provenance_json"))
+    if (request.Exports.Contains("provenance_json"))
         exports["provenance_json"] = new
         {
             report_id = draft.ReportId,
             case_id = draft.CaseId,
             chiffre = draft.Chiffre,
             template_id = draft.Template.Id,
-            approved_by = q.ApproverId,
+            approved_by = request.ApproverId,
             approved_at = at.ToString("o"),
             mica_digest = draft.Digest,
             claims = draft.Facts.Select(f => new { claim_id = f.Id, text = f.Text, fragment_index = f.Fragment }),
         };
-    if (q.Exports.Contains("psxsecure_v3") && !string.IsNullOrWhiteSpace(q.PsxSecurePassphrase))
-        exports["psxsecure_v3"] = draft.ToSecureReportV3(q.PsxSecurePassphrase, ttlHours);
+    if (request.Exports.Contains("psxsecure_v3") && !string.IsNullOrWhiteSpace(request.PsxSecurePassphrase))
+        exports["psxsecure_v3"] = draft.ToSecureReportV3(request.PsxSecurePassphrase, ttlHours);
     return Reply(new
     {
         report_id = draft.ReportId,
         chiffre = draft.Chiffre,
         is_approved = true,
-        approved_by = q.ApproverId,
+        approved_by = request.ApproverId,
         approved_at = at.ToString("o"),
         exports,
     });

@@ -24,18 +24,18 @@ public class ExportAndDecryptTests
         {
             var bytes = File.ReadAllBytes(path);
             Assert.Equal(bytes.Length, length);
-            var records = new List<string>();
+            var lines = new List<string>();
             for (var pos = 0; pos < bytes.Length;)
             {
-                var recordLength = int.Parse(Encoding.ASCII.GetString(bytes, pos, 3));
-                Assert.Equal("\r\n", Encoding.ASCII.GetString(bytes, pos + recordLength - 2, 2));
-                records.Add(Encoding.Latin1.GetString(bytes, pos + 3, recordLength - 5));
-                pos += recordLength;
+                var lineLength = int.Parse(Encoding.ASCII.GetString(bytes, pos, 3));
+                Assert.Equal("\r\n", Encoding.ASCII.GetString(bytes, pos + lineLength - 2, 2));
+                lines.Add(Encoding.Latin1.GetString(bytes, pos + 3, lineLength - 5));
+                pos += lineLength;
             }
 
-            Assert.Equal($"8100{bytes.Length:D5}", records[1]);
-            Assert.Contains("3101Jörg Müller", records);
-            Assert.Contains("6228Gedrückte Stimmung, Schlafstörungen - seit Wochen.", records);
+            Assert.Equal($"8100{bytes.Length:D5}", lines[1]);
+            Assert.Contains("3101Jörg Müller", lines);
+            Assert.Contains("6228Gedrückte Stimmung, Schlafstörungen - seit Wochen.", lines);
         }
 
         var gdt = Encoding.Latin1.GetString(File.ReadAllBytes(result.GdtFilePath));
