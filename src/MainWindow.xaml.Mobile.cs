@@ -74,7 +74,7 @@ public partial class MainWindow
     private void UpdatePhoneConnectionUi(string? deviceName)
     {
         // Nutzt die Farb-Tokens aus den Ressourcen des Fensters.
-        var sucessBrush = ResBrush("SuccessColor");
+        var successBrush = ResBrush("SuccessColor");
         var accentBrush = ResBrush("AccentPrimary");
         var muted = ResBrush("TextMuted");
         var secondary = ResBrush("TextSecondary");
@@ -87,18 +87,18 @@ public partial class MainWindow
         var paired = _syncServer.GetPairedDevices().Count;
         if (!string.IsNullOrWhiteSpace(deviceName))
         {
-            SidebarPhoneDot.Fill = sucessBrush;
+            SidebarPhoneDot.Fill = successBrush;
             SidebarPhoneStatusText.Text = "Verbunden: " + deviceName;
             SidebarPhoneStatusText.Foreground = primary;
 
             PhoneConnectionStatusText.Text = "Verbunden im Praxis-WLAN: " + deviceName;
-            PhoneConnectionStatusText.Foreground = sucessBrush;
+            PhoneConnectionStatusText.Foreground = successBrush;
 
             WizardPairingStatusText.Text = "✓ Verbunden mit " + deviceName + "!";
-            WizardPairingStatusText.Foreground = sucessBrush;
+            WizardPairingStatusText.Foreground = successBrush;
 
             HomeCardPhoneText.Text = deviceName;
-            HomeCardPhoneText.Foreground = sucessBrush;
+            HomeCardPhoneText.Foreground = successBrush;
             HomeCardPhoneSub.Text = "Verbunden im WLAN";
         }
         else if (paired > 0)

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            // 1. Auswertungsbasis: angezeigte Berichte oder gesamter Tresor
+            // Auswertungsbasis: angezeigte Berichte oder gesamter Tresor
             var targetReports = GeneratedReportsListBox.Items.OfType<ReportCardViewModel>().Select(x => x.Stored).ToList();
             if (targetReports.Count == 0)
             {
@@ -267,7 +267,7 @@ public partial class MainWindow : Window
     {
         var mods = Keyboard.Modifiers;
         bool alt = mods.HasFlag(ModifierKeys.Alt);
-        bool sh = mods.HasFlag(ModifierKeys.Shift);
+        bool shift = mods.HasFlag(ModifierKeys.Shift);
         bool ctrl = mods.HasFlag(ModifierKeys.Control);
         // With Alt held, WPF reports Key.System and puts the real key in SystemKey; without this
         // Alt+↓ would never match.
@@ -279,31 +279,31 @@ public partial class MainWindow : Window
         {
             switch (key)
             {
-                case System.Windows.Input.Key.D1 when !sh:
+                case System.Windows.Input.Key.D1 when !shift:
                     SelectNav("home");
                     e.Handled = true;
                     return;
-                case System.Windows.Input.Key.D2 when !sh:
+                case System.Windows.Input.Key.D2 when !shift:
                     SelectNav("reports");
                     e.Handled = true;
                     return;
-                case System.Windows.Input.Key.D3 when !sh:
+                case System.Windows.Input.Key.D3 when !shift:
                     SelectNav("devices");
                     e.Handled = true;
                     return;
                 // The when guard covers both keys, so Ctrl+4 and Ctrl+, open settings, but not
                 // together with Shift.
-                case System.Windows.Input.Key.D4 or System.Windows.Input.Key.OemComma when !sh:
+                case System.Windows.Input.Key.D4 or System.Windows.Input.Key.OemComma when !shift:
                     SelectNav("settings");
                     e.Handled = true;
                     return;
-                case System.Windows.Input.Key.D when sh:
+                case System.Windows.Input.Key.D when shift:
                     // Ctrl+Shift+D toggles between the dark and light theme by passing the inverse
                     // of _isDarkTheme.
                     ApplyTheme(!_isDarkTheme, true);
                     e.Handled = true;
                     return;
-                case System.Windows.Input.Key.F when !sh:
+                case System.Windows.Input.Key.F when !shift:
                     SelectNav("reports");
                     // Switches to the report segment first, so the search box is focused on the
                     // reports list even if pending jobs were showing.
@@ -312,12 +312,12 @@ public partial class MainWindow : Window
                     ReportSearchTextBox.SelectAll();
                     e.Handled = true;
                     return;
-                case System.Windows.Input.Key.R when !sh:
+                case System.Windows.Input.Key.R when !shift:
                     // Ctrl+R and F5 call the same job pull with false.
                     e.Handled = true;
                     await PullAndOptionallyProcessJobsAsync(false);
                     return;
-                case System.Windows.Input.Key.S when !sh: // Ctrl+S: Berichtstext bzw. Einstellungen speichern
+                case System.Windows.Input.Key.S when !shift: // Ctrl+S: Berichtstext bzw. Einstellungen speichern
                     // Ctrl+S saves the report body only when a report is open in the report
                     // segment, and the settings only on the settings page. On any other page the
                     // key stays unhandled but processing still ends here.
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
                         e.Handled = true;
                     }
                     return;
-                case System.Windows.Input.Key.P when !sh: // Ctrl+P: Bericht drucken
+                case System.Windows.Input.Key.P when !shift: // Ctrl+P: Bericht drucken
                     // Uses the same gate as Ctrl+S, so printing needs an open report on the report
                     // segment.
                     if (_activeNav == "reports" && !_showingPendingSegment && _selectedReport is not null)
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
                         e.Handled = true;
                     }
                     return;
-                case System.Windows.Input.Key.Enter when !sh: // Ctrl+Enter: Freigeben & (Word-/HTML-)Bericht exportieren
+                case System.Windows.Input.Key.Enter when !shift: // Ctrl+Enter: Freigeben & (Word-/PDF-)Bericht exportieren
                     if (_activeNav == "reports" && !_showingPendingSegment && _selectedReport is not null)
                     {
                         ApproveAndExportButton_Click(this, new RoutedEventArgs());
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
         if (_activeNav != "reports" || IsTextInputFocused()) return;
 
         // Ctrl+A: Alle angezeigten offenen Aufträge / Berichte markieren
-        if (ctrl && !sh && !alt && key == System.Windows.Input.Key.A)
+        if (ctrl && !shift && !alt && key == System.Windows.Input.Key.A)
         {
             // Selects all items of whichever list is visible; e.Handled is set even when that list
             // is empty.

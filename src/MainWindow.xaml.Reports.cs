@@ -217,7 +217,7 @@ public partial class MainWindow
         // Selecting index 0 raises the picker's SelectionChanged when the index actually changes,
         // and that handler sets the key from item 0 and refilters. With an empty picker, only the
         // key is set.
-        _selectedClientKey = "__ALL__";
+        _selectedClientKey = ReportCatalogService.AllClientsKey;
         if (ClientFilterComboBox.Items.Count > 0)
         {
             ClientFilterComboBox.SelectedIndex = 0;

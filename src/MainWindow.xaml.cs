@@ -74,7 +74,7 @@ public partial class MainWindow : Window
 
     private IReadOnlyList<StoredDesktopGeneratedReport> _allReports = Array.Empty<StoredDesktopGeneratedReport>();
     private StoredDesktopGeneratedReport? _selectedReport;
-    private string _selectedClientKey = "__ALL__";
+    private string _selectedClientKey = ReportCatalogService.AllClientsKey;
     private StoredDesktopGenerationJob? _selectedPendingJob;
     private DradeVioStatus? _dradeVioStatus;
     private ReportStatusFilter _reportStatusFilter;
