@@ -6,7 +6,7 @@ using System.Net;
 
 namespace PribeTro.Windows.Services;
 
-/// <summary>Doku laut §8.1: HTTP-Status + optionaler <c>error.code</c> aus dem API-Body.</summary>
+/// <summary>Laut Doku §8.1: HTTP-Status + optionaler <c>error.code</c> aus dem API-Body.</summary>
 public sealed class DradeVioClinicalApiException : Exception
 {
     public HttpStatusCode StatusCode { get; }
